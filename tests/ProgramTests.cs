@@ -82,14 +82,21 @@ public class ProgramTests
         Assert.StartsWith("unknown Unavailable", noStorage["disk-health"]);
     }
 
-    [Fact]
-    public void FailedScanExitsOneWithItsMessageAndWritesNothing()
+    // A folder whose WindowsPowerShell/v1.0/powershell.exe fails as PowerShell does when access is denied.
+    internal static string FailingShell()
     {
-        string shell = Temp("WindowsPowerShell/v1.0/powershell.exe"), report = Temp("report.json");
+        string shell = Temp("WindowsPowerShell/v1.0/powershell.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(shell));
         File.WriteAllText(shell, "#!/bin/sh\necho 'Access is denied.' >&2\nexit 5\n");
         Process.Start("chmod", "+x " + shell).WaitForExit();
-        var run = Run(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(shell))), null, "--scan", report);
+        return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(shell)));
+    }
+
+    [Fact]
+    public void FailedScanExitsOneWithItsMessageAndWritesNothing()
+    {
+        string report = Temp("report.json");
+        var run = Run(FailingShell(), null, "--scan", report);
         Assert.Equal(1, run.Item1);
         Assert.Contains("Scan failed. Access is denied.", run.Item3);
         Assert.False(File.Exists(report));

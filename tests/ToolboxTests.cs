@@ -41,6 +41,31 @@ public class ToolboxTests
         form.GetType().GetMethod("StartTool", Members).Invoke(form, null);
     }
 
+    static void Pump(Func<bool> busy)
+    {
+        for(var end = DateTime.Now.AddSeconds(90); busy() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+    }
+
+    [Fact]
+    public void WindowScanKeepsOnlyTheLatestSuccessfulReport()
+    {
+        using(var form = Window(new List<string>()))
+        {
+            var scan = (Button)Field(form, "scan");
+            var save = (Button)Field(form, "save");
+            scan.PerformClick();
+            Pump(() => !scan.Enabled);
+            Assert.StartsWith("{", ((TextBox)Field(form, "output")).Text);
+            Assert.True(save.Enabled);
+            Directory.SetCurrentDirectory(ProgramTests.FailingShell());
+            scan.PerformClick();
+            Pump(() => !scan.Enabled);
+            Assert.Equal("Scan failed. Access is denied.\n", ((TextBox)Field(form, "output")).Text);
+            Assert.Null(Field(form, "report"));
+            Assert.False(save.Enabled);
+        }
+    }
+
     [Fact]
     public void ConfirmedToolRunsToItsExitCodeAndLog()
     {
@@ -49,7 +74,7 @@ public class ToolboxTests
         {
             var result = (TextBox)Field(form, "toolResult");
             StartTool(form, 4);
-            for(var end = DateTime.Now.AddSeconds(90); result.Text.StartsWith("Running") && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+            Pump(() => result.Text.StartsWith("Running"));
             Assert.Contains("Do you authorize this action?", messages.Single());
             Assert.StartsWith("Process exit code: 0\r\nTool: Restart Print Spooler", result.Text);
             Assert.Contains("Spooler Running", result.Text);
