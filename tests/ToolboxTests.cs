@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// Tab 2 of the real window, built as Main builds it: new BriviLio(), InitTools().
+// The real window, built as Main builds it: new BriviLio(), InitTools(); its scan and its toolbox.
 public class ToolboxTests
 {
     const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
