@@ -3,9 +3,12 @@
 # variable WORKBENCH_MACHINE, else stubs/machine.json. PowerShell's module auto-loading brings it in.
 
 function Get-MachinePart([string]$Part) {
-    $file = $env:WORKBENCH_MACHINE
-    if (-not $file) { $file = Join-Path $PSScriptRoot '../../../../machine.json' }
-    $value = (Get-Content -LiteralPath $file -Raw | ConvertFrom-Json).$Part
+    if ($null -eq $script:machine) {
+        $file = $env:WORKBENCH_MACHINE
+        if (-not $file) { $file = Join-Path $PSScriptRoot '../../../../machine.json' }
+        $script:machine = Get-Content -LiteralPath $file -Raw | ConvertFrom-Json
+    }
+    $value = $script:machine.$Part
     if ($null -eq $value) { throw "$Part is not available on this machine." }
     $value
 }
