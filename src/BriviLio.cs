@@ -176,32 +176,34 @@ class BriviLio : Form
 
     static string Scan()
     {
-        var p = new Process();
-        // -EncodedCommand takes Base64 of UTF-16LE text, which is why Encoding.Unicode is used.
-        // This avoids quoting problems with the embedded script.
-        p.StartInfo = new ProcessStartInfo(Powershell(),
-            "-NoProfile -NonInteractive -EncodedCommand " +
-            Convert.ToBase64String(Encoding.Unicode.GetBytes(Script())))
-        { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        p.Start();
-        string output = null, error = null;
-        var outputTask = p.StandardOutput.ReadToEndAsync();
-        var errorTask = p.StandardError.ReadToEndAsync();
-        // The 90-second limit matches the wait shown in the status text. Both streams are read
-        // asynchronously before waiting so that a full stderr or stdout pipe cannot deadlock the
-        // child process.
-        if(!p.WaitForExit(90000))
+        using(var p = new Process())
         {
-            try { p.Kill(); } catch {}
-            throw new Exception("The scan exceeded 90 seconds. No repair was performed.");
+            // -EncodedCommand takes Base64 of UTF-16LE text, which is why Encoding.Unicode is used.
+            // This avoids quoting problems with the embedded script.
+            p.StartInfo = new ProcessStartInfo(Powershell(),
+                "-NoProfile -NonInteractive -EncodedCommand " +
+                Convert.ToBase64String(Encoding.Unicode.GetBytes(Script())))
+            { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            p.Start();
+            string output = null, error = null;
+            var outputTask = p.StandardOutput.ReadToEndAsync();
+            var errorTask = p.StandardError.ReadToEndAsync();
+            // The 90-second limit matches the wait shown in the status text. Both streams are read
+            // asynchronously before waiting so that a full stderr or stdout pipe cannot deadlock the
+            // child process.
+            if(!p.WaitForExit(90000))
+            {
+                try { p.Kill(); } catch {}
+                throw new Exception("The scan exceeded 90 seconds. No repair was performed.");
+            }
+            output = outputTask.Result;
+            error = errorTask.Result;
+            // An exit code of zero with empty output is still treated as failure, because the report
+            // must be non-empty JSON for TechnicianReport and StartTool to parse.
+            if(p.ExitCode!=0 || string.IsNullOrWhiteSpace(output))
+                throw new Exception("Scan failed. " + error);
+            return output.Trim();
         }
-        output = outputTask.Result;
-        error = errorTask.Result;
-        // An exit code of zero with empty output is still treated as failure, because the report
-        // must be non-empty JSON for TechnicianReport and StartTool to parse.
-        if(p.ExitCode!=0 || string.IsNullOrWhiteSpace(output))
-            throw new Exception("Scan failed. " + error);
-        return output.Trim();
     }
 
     void StartScan()
