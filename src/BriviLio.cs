@@ -288,9 +288,9 @@ class BriviLio : Form
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        var form2 = new BriviLio();
-        form2.InitTools();
-        Application.Run(form2);
+        var window = new BriviLio();
+        window.InitTools();
+        Application.Run(window);
         return 0;
     }
 
@@ -300,7 +300,7 @@ class BriviLio : Form
         /// <summary>
         /// The constructor arguments are positional: name, kind, detail, command, admin, link.
         /// </summary>
-        public Tool(string n,string k,string d,string c,bool a,string l){Name=n;Kind=k;Detail=d;Command=c;Admin=a;Link=l;}
+        public Tool(string name,string kind,string detail,string command,bool admin,string link){Name=name;Kind=kind;Detail=detail;Command=command;Admin=admin;Link=link;}
         public override string ToString(){return Name+"  ·  "+Kind;}
     }
 
@@ -367,12 +367,12 @@ new Tool("Reliability history","Diagnostic console",
         Text = "ZenvoRio | Windows Repair Workbench";
         var tabs = new TabControl() { Dock = DockStyle.Fill };
         var first = new TabPage("1 · Scan & report");
-        var secondBase = new TabPage("2 · Repair tools & retest");
+        var second = new TabPage("2 · Repair tools & retest");
         // Controls are moved one at a time from index 0 because removing a control shifts the
         // collection. After this loop the TabControl is Controls[0], which --preview and
         // TestBrandUI rely on.
         while(Controls.Count>0){var c=Controls[0];Controls.Remove(c);first.Controls.Add(c);}
-        tabs.TabPages.AddRange(new TabPage[]{first,secondBase}); Controls.Add(tabs);
+        tabs.TabPages.AddRange(new TabPage[]{first,second}); Controls.Add(tabs);
         // The standalone DNS and repair buttons are hidden because the toolbox covers both. They
         // are still disabled and re-enabled in StartTool.
         dns.Visible=false;repair.Visible=false;
@@ -382,7 +382,7 @@ new Tool("Reliability history","Diagnostic console",
         var layout=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Padding=new Padding(18)};
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,285));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
-        secondBase.Controls.Add(layout);
+        second.Controls.Add(layout);
         toolList=new ListBox{HorizontalScrollbar=true,Dock=DockStyle.Fill,Font=new Font("Segoe UI",10)};
         toolList.Items.AddRange(Tools);
         layout.Controls.Add(toolList,0,0);
