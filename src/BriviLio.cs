@@ -185,7 +185,6 @@ class BriviLio : Form
                 Convert.ToBase64String(Encoding.Unicode.GetBytes(Script())))
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             p.Start();
-            string output = null, error = null;
             var outputTask = p.StandardOutput.ReadToEndAsync();
             var errorTask = p.StandardError.ReadToEndAsync();
             // The 90-second limit matches the wait shown in the status text. Both streams are read
@@ -196,8 +195,7 @@ class BriviLio : Form
                 try { p.Kill(); } catch {}
                 throw new Exception("The scan exceeded 90 seconds. No repair was performed.");
             }
-            output = outputTask.Result;
-            error = errorTask.Result;
+            string output = outputTask.Result, error = errorTask.Result;
             // An exit code of zero with empty output is still treated as failure, because the report
             // must be non-empty JSON for TechnicianReport and StartTool to parse.
             if(p.ExitCode!=0 || string.IsNullOrWhiteSpace(output))
@@ -437,9 +435,8 @@ new Tool("Reliability history","Diagnostic console",
             // The guard assumes the saved report has a "checks" array of objects with "id" and
             // "status". A report without those keys throws KeyNotFoundException instead of
             // blocking the repair.
-            foreach(object item in (System.Collections.IEnumerable)previous["checks"])
+            foreach(Dictionary<string,object> check in (System.Collections.IEnumerable)previous["checks"])
             {
-                var check=(Dictionary<string,object>)item;
                 // Only the exact status "critical" blocks the repair. "unknown" or any other
                 // status lets system-file repair proceed after confirmation.
                 if(check["id"].ToString()=="disk-health"&&check["status"].ToString()=="critical")
@@ -563,7 +560,7 @@ new Tool("Reliability history","Diagnostic console",
             symptoms.SelectedIndexChanged+=(s,e)=>{ProblemDefinition p=data.problems[symptoms.SelectedIndex];bool win=b.platform=="Windows";
                 // For Windows brands the causes text is replaced with itself, leaving it
                 // unchanged. For other brands "Windows" becomes "the operating system".
-                details.Text="COMMON CAUSES TO INVESTIGATE\r\n"+p.causes.Replace(win?"Windows":"Windows",win?"Windows":"the operating system")+"\r\n\r\nDIAGNOSIS\r\n"+(win?p.diagnose:PlatformDiagnosis(b,p))+"\r\n\r\nREPAIR PATH\r\n"+(win?p.repair:PlatformRepair(b,p))+"\r\n\r\nMODEL-SPECIFIC CHECKPOINT\r\n"+b.precaution+"\r\n\r\nVERIFY\r\n"+(win?p.retest:p.retest.Replace("Windows","the operating system"))+"\r\n\r\nGUIDE STATUS\r\nNo fault has been diagnosed by selecting this symptom. OEM downloads and service procedures are external resources, not integrated executors.";
+                details.Text="COMMON CAUSES TO INVESTIGATE\r\n"+p.causes.Replace("Windows",win?"Windows":"the operating system")+"\r\n\r\nDIAGNOSIS\r\n"+(win?p.diagnose:PlatformDiagnosis(b,p))+"\r\n\r\nREPAIR PATH\r\n"+(win?p.repair:PlatformRepair(b,p))+"\r\n\r\nMODEL-SPECIFIC CHECKPOINT\r\n"+b.precaution+"\r\n\r\nVERIFY\r\n"+(win?p.retest:p.retest.Replace("Windows","the operating system"))+"\r\n\r\nGUIDE STATUS\r\nNo fault has been diagnosed by selecting this symptom. OEM downloads and service procedures are external resources, not integrated executors.";
                 tools.Items.Clear();if(win){foreach(int i in p.tools)tools.Items.Add(Tools[i]);}tools.Enabled=tools.Items.Count>0;useTool.Enabled=tools.Enabled;tools.Visible=win;useTool.Visible=win;if(tools.Items.Count>0)tools.SelectedIndex=0;};
             // This only selects the matching Tool in the toolbox and switches to tab 1. Nothing
             // runs until the user confirms there with Review & start.
