@@ -558,9 +558,9 @@ new Tool("Reliability history","Diagnostic console",
             actions.Controls.AddRange(new Control[]{officialButton,manualButton,tools,useTool});
             officialButton.Click+=(s,e)=>OpenGuide(b.diagnostics);manualButton.Click+=(s,e)=>OpenGuide(b.url);
             symptoms.SelectedIndexChanged+=(s,e)=>{ProblemDefinition p=data.problems[symptoms.SelectedIndex];bool win=b.platform=="Windows";
-                // For Windows brands the causes text is replaced with itself, leaving it
-                // unchanged. For other brands "Windows" becomes "the operating system".
-                details.Text="COMMON CAUSES TO INVESTIGATE\r\n"+p.causes.Replace("Windows",win?"Windows":"the operating system")+"\r\n\r\nDIAGNOSIS\r\n"+(win?p.diagnose:PlatformDiagnosis(b,p))+"\r\n\r\nREPAIR PATH\r\n"+(win?p.repair:PlatformRepair(b,p))+"\r\n\r\nMODEL-SPECIFIC CHECKPOINT\r\n"+b.precaution+"\r\n\r\nVERIFY\r\n"+(win?p.retest:p.retest.Replace("Windows","the operating system"))+"\r\n\r\nGUIDE STATUS\r\nNo fault has been diagnosed by selecting this symptom. OEM downloads and service procedures are external resources, not integrated executors.";
+                // For other brands "Windows" becomes "the operating system" in the causes and the
+                // retest text.
+                details.Text="COMMON CAUSES TO INVESTIGATE\r\n"+(win?p.causes:p.causes.Replace("Windows","the operating system"))+"\r\n\r\nDIAGNOSIS\r\n"+(win?p.diagnose:PlatformDiagnosis(b,p))+"\r\n\r\nREPAIR PATH\r\n"+(win?p.repair:PlatformRepair(b,p))+"\r\n\r\nMODEL-SPECIFIC CHECKPOINT\r\n"+b.precaution+"\r\n\r\nVERIFY\r\n"+(win?p.retest:p.retest.Replace("Windows","the operating system"))+"\r\n\r\nGUIDE STATUS\r\nNo fault has been diagnosed by selecting this symptom. OEM downloads and service procedures are external resources, not integrated executors.";
                 tools.Items.Clear();if(win){foreach(int i in p.tools)tools.Items.Add(Tools[i]);}tools.Enabled=tools.Items.Count>0;useTool.Enabled=tools.Enabled;tools.Visible=win;useTool.Visible=win;if(tools.Items.Count>0)tools.SelectedIndex=0;};
             // This only selects the matching Tool in the toolbox and switches to tab 1. Nothing
             // runs until the user confirms there with Review & start.
